@@ -135,7 +135,18 @@ namespace FenreLix
 
                     if (checkSilverlight())
                     {
-                        checkToStartCaller();
+                        if (_proceedInstall)
+                        {
+                            install();
+                        }
+                        else if (_proceedUninstall)
+                        {
+                            uninstall();
+                        }
+                        else
+                        {
+                            checkToStartCaller();
+                        }
                     }
                     else
                     {
@@ -356,6 +367,7 @@ namespace FenreLix
             string sllauncher = Path.Combine(getProgramFilesPath(), @"Microsoft Silverlight\sllauncher.exe");
             string filePath = Path.Combine(_installPath, _filename);
 
+            Directory.CreateDirectory(_installPath);
             downloadCaller(true);
 
             string args = "/install:\"{0}\" /origin:{1} /shortcut:desktop+startmenu /overwrite";
@@ -469,7 +481,13 @@ namespace FenreLix
                         v => { if (v != null) _killPlugin = false; } },
                     { "deleteplugin",
                         _option_deletePlugin,
-                        v => { if (v != null) _deletePlugin = true; } }
+                        v => { if (v != null) _deletePlugin = true; } },
+                    { "install",
+                        _option_install,
+                        v => { if (v != null) _proceedInstall = true; } },
+                    { "uninstall",
+                        _option_uninstall,
+                        v => { if (v != null) _proceedUninstall = true; } }
                     };
 
             List<string> extra = _optionSet.Parse(args);
