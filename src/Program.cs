@@ -863,6 +863,7 @@ namespace FenreLix
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Error onDownloadSilverlight");
+                _locker_download.Set();
             }
         }
 
