@@ -135,9 +135,9 @@ namespace FenreLix.Tests
             Shortcut.Create(lnk, @"\\server\share\tools\fenrelix.exe", "-u alice", @"C:\work", "SELDAREX Caller", "Ctrl+Alt+F", @"C:\seldarex.ico");
 
             string info = lnkinfo(lnk);
-            Assert.Contains(@"Network path			: \\server\share\tools\fenrelix.exe", info);
-            Assert.Contains(@"Working directory		: C:\work", info);
-            Assert.Contains(@"Icon location			: C:\seldarex.ico", info);
+            Assert.Contains("Network path\t\t\t: \\\\server\\share\\tools\\fenrelix.exe", info);
+            Assert.Contains("Working directory\t\t: C:\\work", info);
+            Assert.Contains("Icon location\t\t\t: C:\\seldarex.ico", info);
             Assert.Contains("Command line arguments\t\t: -u alice", info);
             byte[] header = File.ReadAllBytes(lnk);
             Assert.Equal(0x0646, BitConverter.ToInt16(header, 0x40));
