@@ -3,8 +3,8 @@
  * threads drive it through static calls. Open starts that thread, and the form's Load event sets
  * an AutoResetEvent. ChangeText, ChangeProgressBar and Quit each wait on that event, then marshal
  * their work onto the form's thread with Invoke. The two update calls set the event again inside
- * the invoked delegate, so callers pass one at a time. Quit closes the form, which ends the
- * message loop and so the thread.
+ * the invoked delegate, or when the Invoke fails because the form is gone, so callers pass one at
+ * a time. Quit closes the form, which ends the message loop and so the thread.
  */
 using System;
 using System.IO;
@@ -47,7 +47,7 @@ namespace FenreLix
 
         #region Controls
         /// <summary>
-        /// Stays null in the shown code, so Dispose only reaches base.Dispose.
+        /// Stays null in the shown code, so Dispose does not reach it.
         /// </summary>
         private IContainer components = null;
         private Label label1;
@@ -158,6 +158,7 @@ namespace FenreLix
             {
                 //eat the exception
                 //when the user closes the app before it is started
+                _locker_splashscreen.Set();
             }
         }
 
@@ -180,6 +181,7 @@ namespace FenreLix
             {
                 //eat the exception
                 //when the user closes the app before it is started
+                _locker_splashscreen.Set();
             }
         }
 
@@ -262,6 +264,7 @@ namespace FenreLix
             if (value >= 0 && value <= 100)
             {
                 myProgressBar.Visible = true;
+                myProgressBar.Style = ProgressBarStyle.Blocks;
                 myProgressBar.Value = value;
             }
             else if (value < 0)
@@ -329,6 +332,10 @@ namespace FenreLix
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing && (_imageStream != null))
+            {
+                _imageStream.Dispose();
             }
             base.Dispose(disposing);
         }

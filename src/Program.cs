@@ -106,10 +106,10 @@ namespace FenreLix
                 getParameters(args);
 
                 createShortCutOnDesktop(args);
-                cleanProgramsRegistry();
                 configureWindowsStartup();
 
                 checkServerName();
+                cleanProgramsRegistry();
 
                 killAndRemovePlugin();
 
@@ -235,6 +235,11 @@ namespace FenreLix
 
         private static void cleanProgramsRegistry()
         {
+            if (String.IsNullOrEmpty(_servername))
+            {
+                return;
+            }
+
             try
             {
                 string[] folders = Directory.GetDirectories(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\Silverlight\OutOfBrowser"), "*" + _servername + "*");
@@ -411,7 +416,7 @@ namespace FenreLix
             _urlOrigin += "?startlauncher";
             if (!String.IsNullOrEmpty(_username))
             {
-                _urlOrigin += "&username=" + _username;
+                _urlOrigin += "&username=" + Uri.EscapeDataString(_username);
             }
 
             if (_autorizeDownloadCaller)

@@ -3,7 +3,8 @@ using Xunit;
 
 namespace FenreLix.Tests
 {
-    // Jobs 2, 4 and 5, and Silverlight's error path: the launcher started with the stand-ins
+    // Jobs 2, 4 and 5, the clean-up under a saved server name, and Silverlight's error path: the launcher
+    // started with the stand-ins
     public class LaunchTests
     {
         [Fact]
@@ -29,6 +30,25 @@ namespace FenreLix.Tests
 
             Assert.Contains("sllauncher /emulate:" + Path.Combine(path, "seldarex_blue.xap") + " /origin:http://" + launcher.Server + "/SELDAREX/SELDAREX_caller/?startlauncher&username=bob", output);
             Assert.True(File.Exists(Path.Combine(path, "seldarex_blue.xap")));
+        }
+
+        [Fact]
+        public void SavedServerNameCleansOnlyItsOwnOutOfBrowserApps()
+        {
+            Launcher launcher = new Launcher();
+            string outOfBrowser = Path.Combine(launcher.Home, ".local/share/Microsoft/Silverlight/OutOfBrowser");
+            string own = Path.Combine(outOfBrowser, "111." + launcher.Server);
+            string other = Path.Combine(outOfBrowser, "222.other");
+            Directory.CreateDirectory(own);
+            Directory.CreateDirectory(other);
+            Directory.CreateDirectory(Path.Combine(launcher.Home, ".config/.Telvirex"));
+            File.WriteAllText(Path.Combine(launcher.Home, ".config/.Telvirex/servername.cnf"), launcher.Server);
+
+            string output = launcher.Run(new string[0], "-u", "alice");
+
+            Assert.Contains("sllauncher /emulate:", output);
+            Assert.False(Directory.Exists(own));
+            Assert.True(Directory.Exists(other));
         }
 
         [Fact]

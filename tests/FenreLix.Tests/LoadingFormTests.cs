@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.Globalization;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace FenreLix.Tests
@@ -22,6 +24,26 @@ namespace FenreLix.Tests
             {
                 CultureInfo.DefaultThreadCurrentCulture = null;
             }
+        }
+
+        [Fact]
+        public void UpdatesAndQuitGoThroughOnceTheSplashIsClosed()
+        {
+            LoadingForm.Open();
+            LoadingForm.ChangeProgressBar(50);
+            LoadingForm splash = (LoadingForm)typeof(LoadingForm).GetField("_splashscreen", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            // As the user closing it while a download still reports
+            splash.Invoke(new MethodInvoker(splash.Close));
+
+            Thread download = new Thread(() =>
+            {
+                LoadingForm.ChangeText(LoadingForm.LOC_TEXT.DOWNLOADING_CALLER);
+                LoadingForm.ChangeProgressBar(-1);
+                LoadingForm.Quit();
+            });
+            download.IsBackground = true;
+            download.Start();
+            Assert.True(download.Join(10000));
         }
 
         private static string[] splashTexts(string culture)
