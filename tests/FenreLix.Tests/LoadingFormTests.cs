@@ -29,9 +29,7 @@ namespace FenreLix.Tests
         [Fact]
         public void UpdatesAndQuitGoThroughOnceTheSplashIsClosed()
         {
-            LoadingForm.Open();
-            LoadingForm.ChangeProgressBar(50);
-            LoadingForm splash = (LoadingForm)typeof(LoadingForm).GetField("_splashscreen", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            LoadingForm splash = openSplash();
             // As the user closing it while a download still reports
             splash.Invoke(new MethodInvoker(splash.Close));
 
@@ -49,11 +47,7 @@ namespace FenreLix.Tests
         private static string[] splashTexts(string culture)
         {
             CultureInfo.DefaultThreadCurrentCulture = new CultureInfo(culture);
-            LoadingForm.Open();
-            // Waits for the splash to be loaded, as the download progress does
-            LoadingForm.ChangeProgressBar(50);
-
-            LoadingForm splash = (LoadingForm)typeof(LoadingForm).GetField("_splashscreen", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            LoadingForm splash = openSplash();
             Assert.Equal(ColorTranslator.FromHtml((string)ProgramAccess.Get("BgColor")).ToArgb(), splash.BackColor.ToArgb());
             string loading = (string)splash.Invoke(new Func<string>(() => splash.Controls["label1"].Text));
 
@@ -61,6 +55,14 @@ namespace FenreLix.Tests
             string downloading = (string)splash.Invoke(new Func<string>(() => splash.Controls["label3"].Text));
             LoadingForm.Quit();
             return new[] { loading, downloading };
+        }
+
+        private static LoadingForm openSplash()
+        {
+            LoadingForm.Open();
+            // Waits for the splash to be loaded, as the download progress does
+            LoadingForm.ChangeProgressBar(50);
+            return (LoadingForm)typeof(LoadingForm).GetField("_splashscreen", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         }
     }
 }
