@@ -421,7 +421,7 @@ namespace FenreLix
 
             if (_autorizeDownloadCaller)
             {
-                bool downloadExist = changeCurrentVersion();
+                bool downloadExist = currentVersionChanged();
 
                 if (!Directory.Exists(_installPath))
                 {
@@ -549,7 +549,7 @@ namespace FenreLix
             LoadingForm.ChangeProgressBar(e.ProgressPercentage);
         }
 
-        private static bool changeCurrentVersion()
+        private static bool currentVersionChanged()
         {
             try
             {
@@ -725,11 +725,11 @@ namespace FenreLix
 
             try
             {
-                if (!canInstallOrUpdateSilverlight())
+                if (!isSilverlightInstalled())
                 {
                     result = installSilverlight();
 
-                    result = canInstallOrUpdateSilverlight();
+                    result = isSilverlightInstalled();
                 }
             }
             catch (Exception ex)
@@ -740,7 +740,7 @@ namespace FenreLix
             return result;
         }
 
-        private static bool canInstallOrUpdateSilverlight()
+        private static bool isSilverlightInstalled()
         {
             string arch = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
             RegistryKey hklm = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Silverlight", false);

@@ -228,12 +228,12 @@ namespace FenreLix.Tests
             try
             {
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
-                WebException ex = Assert.Throws<WebException>(() => ProgramAccess.Call("changeCurrentVersion"));
+                WebException ex = Assert.Throws<WebException>(() => ProgramAccess.Call("currentVersionChanged"));
                 Assert.StartsWith("Unable to reach the server.", ex.Message);
                 Assert.Contains("http://127.0.0.1:1/SELDAREX/SELDAREX_caller/seldarex_caller.xap not found", ex.Message);
 
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("fr-FR");
-                ex = Assert.Throws<WebException>(() => ProgramAccess.Call("changeCurrentVersion"));
+                ex = Assert.Throws<WebException>(() => ProgramAccess.Call("currentVersionChanged"));
                 Assert.StartsWith("Impossible de joindre le serveur.", ex.Message);
             }
             finally
