@@ -185,7 +185,7 @@ namespace FenreLix
             string version = fvi.FileVersion;
 
             string appinfo = "{0} Launcher [version {1}]\r\n(c) 2016 TELVIREX. All rights reserved";
-            appinfo = appinfo = string.Format(appinfo, SolutionName, version);
+            appinfo = string.Format(appinfo, SolutionName, version);
 
             //add-in options
             string options = _optionSet.GetOptionDescriptions();
@@ -815,13 +815,6 @@ namespace FenreLix
                 {
                     LoadingForm.ChangeText(LoadingForm.LOC_TEXT.INSTALLING_SILVERLIGHT);
                     LoadingForm.ChangeProgressBar(101);
-
-                    ProcessStartInfo startInfo = new ProcessStartInfo();
-                    startInfo.UseShellExecute = true;
-                    startInfo.WorkingDirectory = pathSLF;
-                    startInfo.FileName = Path.Combine(pathSLF, filename);
-                    startInfo.Arguments = "/q /doNotRequireDRMPrompt";
-                    startInfo.Verb = "runas";
 
                     using (Process pr = Process.Start(Path.Combine(pathSLF, filename), "/q /doNotRequireDRMPrompt"))
                     {
