@@ -47,7 +47,7 @@ namespace FenreLix
 
         #region Controls
         /// <summary>
-        /// Stays null in the shown code, so Dispose does not reach it.
+        /// Stays null, so Dispose does not reach it.
         /// </summary>
         private IContainer components = null;
         private Label label1;
