@@ -10,7 +10,7 @@ namespace FenreLix.Tests
 {
     // Runs the README's start command, stubs/start.sh, as a user would, in a home and an HKLM of its
     // own, and answers with Return each message box whose title it is given (xdotool), noting the
-// titles in the order they came (Mono may show one box as several windows of the same title).
+    // titles in the order they came (Mono may show one box as several windows of the same title).
     class Launcher
     {
         public readonly string Home = Path.Combine(Path.GetTempPath(), "fenrelix-" + Guid.NewGuid().ToString("N"));
